@@ -208,9 +208,9 @@ button{background:#d2ba7a;color:#000;border:0;border-radius:10px;padding:12px 28
         {
             FormBorderStyle = FormBorderStyle.Sizable;
             // Passing through Normal first makes the restored state apply after the border comes
-            // back.
+            // back. Normal is not asked for twice: Mono's X11 backend toggles maximized each time.
             WindowState = FormWindowState.Normal;
-            WindowState = before;
+            if (before != FormWindowState.Normal) WindowState = before;
         }
     }
 }
