@@ -46,9 +46,8 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        public static string LoaderDllFolderPath { get; private set; }
-
-        public static void SetLoaderDllFolderPath(string folderPath) { LoaderDllFolderPath = folderPath; }
+        // No loader DLL is used off Windows.
+        public static void SetLoaderDllFolderPath(string folderPath) { }
 
         // Completes after its caller has returned to the message loop, as the real one does.
         public static async Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
