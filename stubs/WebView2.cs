@@ -1,7 +1,6 @@
 // Stand-in for the Microsoft.Web.WebView2 package off Windows: it fetches pages, shows their text
 // and runs no JavaScript; the Page* calls act for the page.
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Net;
@@ -102,7 +101,6 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2
     {
         readonly Control view;
-        readonly List<string> scripts = new List<string>();
         int latest;
 
         internal CoreWebView2(Control view) { this.view = view; }
@@ -120,8 +118,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
         {
-            scripts.Add(javaScript);
-            return Task.FromResult(scripts.Count.ToString());
+            return Task.FromResult("");
         }
 
         public void Navigate(string uri)
