@@ -193,6 +193,9 @@ button{background:#d2ba7a;color:#000;border:0;border-radius:10px;padding:12px 28
         // current state do nothing.
         if (on == fullScreen) return;
         fullScreen = on;
+        // Mono's X11 backend drops a state request made before the window manager has answered the
+        // last one, so there the window does not pass through Normal.
+        bool mono = Type.GetType("Mono.Runtime") != null;
         if (on)
         {
             // A minimized window restores to maximized when leaving full screen, since returning
@@ -200,7 +203,7 @@ button{background:#d2ba7a;color:#000;border:0;border-radius:10px;padding:12px 28
             before = WindowState == FormWindowState.Minimized ? FormWindowState.Maximized : WindowState;
             // The border style only takes effect cleanly from the Normal state, so the window is
             // un-maximized, made borderless, then maximized again to cover the taskbar.
-            WindowState = FormWindowState.Normal;
+            if (!mono) WindowState = FormWindowState.Normal;
             FormBorderStyle = FormBorderStyle.None;
             WindowState = FormWindowState.Maximized;
         }
@@ -208,9 +211,9 @@ button{background:#d2ba7a;color:#000;border:0;border-radius:10px;padding:12px 28
         {
             FormBorderStyle = FormBorderStyle.Sizable;
             // Passing through Normal first makes the restored state apply after the border comes
-            // back. Normal is not asked for twice: Mono's X11 backend toggles maximized each time.
-            WindowState = FormWindowState.Normal;
-            if (before != FormWindowState.Normal) WindowState = before;
+            // back.
+            if (!mono) WindowState = FormWindowState.Normal;
+            WindowState = before;
         }
     }
 }

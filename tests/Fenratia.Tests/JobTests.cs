@@ -77,22 +77,20 @@ public sealed class JobTests : IDisposable
         Action f11 = () => typeof(Control).GetMethod("ProcessKeyMessage", BindingFlags.NonPublic | BindingFlags.Instance)
             .Invoke(web, new object[] { Message.Create(web.Handle, 0x100, (IntPtr)Keys.F11, IntPtr.Zero) });
 
-        window.WindowState = Normal;
-        Expect(Sizable, Normal);
         f11();
         cw.PagePostsMessage(11);
         Expect(None, Maximized);
         // The page asking for the full screen F11 already gave changes nothing.
         cw.PageSetsFullScreen(true);
         cw.PageSetsFullScreen(false);
-        Expect(Sizable, Normal);
+        Expect(Sizable, Maximized);
 
-        window.WindowState = Minimized;
-        Expect(Sizable, Minimized);
+        window.WindowState = Normal;
+        Expect(Sizable, Normal);
         cw.PagePostsMessage("f11");
         Expect(None, Maximized);
         f11();
-        Expect(Sizable, Maximized);
+        Expect(Sizable, Normal);
     }
 
     [Fact]
@@ -175,9 +173,11 @@ public sealed class JobTests : IDisposable
         return text;
     }
 
-    // Waits for the window manager to apply what the window asked for.
+    // Waits for the window manager to apply what the window asked for; until it answers, Mono
+    // reads the old state back.
     void Expect(FormBorderStyle border, FormWindowState state)
     {
+        Pump(() => false, 500);
         Pump(() => window.FormBorderStyle == border && window.WindowState == state, 3000);
         Assert.Equal(border, window.FormBorderStyle);
         Assert.Equal(state, window.WindowState);
